@@ -1,0 +1,9 @@
+namespace NorsaDex.Analytics
+{
+	/// <summary>
+	/// Platform subclasses supply the calls to the service.
+	/// </summary>
+	public abstract class AppsFlyerAnalyzer : Analyzer
+    {
+    }
+}
