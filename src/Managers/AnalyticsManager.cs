@@ -158,9 +158,9 @@ namespace NorsaDex.Managers
 
                 LogEvent(CustomEventType.ProductPurchased, parameters);
                 // Any item id containing "trial", in any letter case, counts as a trial; every
-                // other id counts as Pro.
+                // other id counts as a direct purchase.
                 LogEvent(itemId.Contains("trial", StringComparison.OrdinalIgnoreCase) 
-                    ? CustomEventType.TrialPurchased : CustomEventType.ProPurchased, parameters);
+                    ? CustomEventType.ProductPurchasedTrial : CustomEventType.ProductPurchasedDirect, parameters);
                 
                 // Split always returns an array, so the ?. never applies. If the prefix is not in
                 // the id, the array has one element, index 1 throws, and the catch ends the method
