@@ -115,16 +115,16 @@ namespace NorsaDex.Managers
                 return InitializationSource.Task;
             }
 
-            InitializationSource = new System.Threading.Tasks.TaskCompletionSource<object>();
+            var initializationSource = InitializationSource = new System.Threading.Tasks.TaskCompletionSource<object>();
 
             AnalyticsManager.Instance.SetUserProperty("isTestInstall", SettingsManager.Instance.IsTestInstall.ToString());
 
-            // Not awaited, so the second user property below is set before loading ends.
+            // Not awaited; loading may end, and clear InitializationSource, before the lines below.
             DoInitialization();
 
             AnalyticsManager.Instance.SetUserProperty("isTestInstall", SettingsManager.Instance.IsTestInstall.ToString());
 
-            return InitializationSource.Task;
+            return initializationSource.Task;
         }
 
         async System.Threading.Tasks.Task DoInitialization()

@@ -189,6 +189,7 @@ namespace NorsaDex.Views
 
         public void RequestPushNotifications()
         {
+            BridgeAPI.SendDeviceTokens();
         }
 
         #endregion BridgeAPI calls
