@@ -37,7 +37,7 @@ namespace NorsaDex.Tests
             Console.SetOut(TextWriter.Synchronized(output));
             Platform = Program.Start();
             if (platform == "Android")
-                WaitFor("PAGE LOADED");
+                WaitFor("injectDeviceTokens(");
         }
 
         public string Output => output.ToString();

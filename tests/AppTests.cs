@@ -37,7 +37,7 @@ namespace NorsaDex.Tests
             Assert.Contains("screen: TrackingPage", app.Output);
             Assert.DoesNotContain("analytics: Launch", app.Output);
             app.Send(answer);
-            app.WaitFor("PAGE LOADED");
+            app.WaitFor("injectDeviceTokens(");
             Assert.Contains("analytics: Launch", app.Output);
             Assert.Contains("screen: WebPage at //main", app.Output);
             Assert.Contains(@"injectGlobalMobileUI(\'iOS\')", app.Output);
