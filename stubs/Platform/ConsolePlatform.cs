@@ -132,7 +132,7 @@ namespace NorsaDex.Stubs
             }
             else if (line.StartsWith("{"))
                 webView?.InvokeAction(line);
-            else if (line.StartsWith("open "))
+            else if (line.StartsWith("open ") && webView != null)
                 Load(line.Substring(5).Trim());
             else if (line == "sleep")
                 application.SendSleep();
