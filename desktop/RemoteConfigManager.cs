@@ -15,6 +15,12 @@ namespace NorsaDex.Desktop
     public class RemoteConfigManager : Managers.RemoteConfigManager
     {
         Dictionary<string, string> fetched = new Dictionary<string, string>();
+        readonly Dictionary<object, object> defaults;
+
+        public RemoteConfigManager()
+        {
+            defaults = DefaultsDictionary();
+        }
 
         protected override async Task InitializeInternalAsync()
         {
@@ -34,6 +40,6 @@ namespace NorsaDex.Desktop
         }
 
         protected override string GetValueForKey(RemoteConfigKey key) =>
-            fetched.TryGetValue(key.ToString(), out var value) ? value : DefaultsDictionary()[key.ToString()]?.ToString();
+            fetched.TryGetValue(key.ToString(), out var value) ? value : defaults[key.ToString()]?.ToString();
     }
 }
