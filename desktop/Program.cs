@@ -9,13 +9,19 @@ namespace NorsaDex.Desktop
     /// </summary>
     public static class Program
     {
+        static Program()
+        {
+            // The app becomes active again on each return from the background, as a phone's head tells analytics.
+            ApplicationManager.Shared.OnResume += (sender, e) => Managers.AnalyticsManager.Instance.OnActivate();
+        }
+
         public static void Main()
         {
             Start().Run(Console.In);
         }
 
         /// <summary>
-        /// Sets up the platform and the managers, starts remote config and loads the app.
+        /// Sets up the platform and the managers, starts remote config, loads the app and tells analytics it is active.
         /// </summary>
         public static ConsolePlatform Start()
         {
@@ -27,6 +33,7 @@ namespace NorsaDex.Desktop
             Managers.SettingsManager.Instance.DeviceId = Environment.GetEnvironmentVariable("NORSADEX_DEVICE_ID") ?? Environment.MachineName;
             _ = Managers.RemoteConfigManager.Instance.InitializeAsync();
             platform.LoadApplication(new App());
+            Managers.AnalyticsManager.Instance.OnActivate();
             return platform;
         }
     }

@@ -98,7 +98,9 @@ namespace NorsaDex.Tests
         {
             using var app = new AppRun();
             Assert.Contains("page: JSBridge.Controller.onSleep()", app.Send("sleep"));
-            Assert.Contains("page: JSBridge.Controller.onResume()", app.Send("resume"));
+            var resumed = app.Send("resume");
+            Assert.Contains("page: JSBridge.Controller.onResume()", resumed);
+            Assert.Contains("analytics: Activate", resumed);
         }
     }
 }
