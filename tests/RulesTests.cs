@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using NorsaDex.Analytics;
 using FirebaseAnalyzer = NorsaDex.Desktop.FirebaseAnalyzer;
@@ -76,6 +78,23 @@ namespace NorsaDex.Tests
             Assert.Equal(3600, RemoteConfigKey.plpFetchDuration.ValueAsInt());
         }
 
+        class FailingRemoteConfig : Managers.RemoteConfigManager
+        {
+            protected override Task InitializeInternalAsync() => throw new IOException("fetch failed");
+            protected override string GetValueForKey(RemoteConfigKey key) => null;
+        }
+
+        [Fact]
+        public void RemoteConfig_AFailedLoadEndsTheWaitAndALaterCallLoadsAgain()
+        {
+            using var app = new AppRun();
+            var manager = new FailingRemoteConfig();
+            var load = manager.InitializeAsync();
+            Assert.True(load.IsCompleted);
+            Assert.True(manager.WaitIfInitializingAsync().IsCompleted);
+            Assert.NotSame(load, manager.InitializeAsync());
+        }
+
         [Fact]
         public async Task Biometrics_CheckTakesThePromptsAnswerAndTheLoginIsSavedAndCleared()
         {
@@ -88,6 +107,15 @@ namespace NorsaDex.Tests
             check = manager.DoBiometricsCheck();
             app.Send("n");
             Assert.False(await check);
+            // A caller that checks again when cancelled, its continuation run inline as on the UI thread.
+            async Task<bool> CheckAgainIfCancelled() => await manager.DoBiometricsCheck() || await manager.DoBiometricsCheck();
+            Assert.True(await Task.Run(() =>
+            {
+                var retried = CheckAgainIfCancelled();
+                app.Send("n");
+                app.Send("y");
+                return retried.WaitAsync(TimeSpan.FromSeconds(5));
+            }));
 
             await manager.SaveLoginInfo(new Managers.BiometricsManager.BiometricsLoginInfo { Username = "ann", Password = "" });
             var saved = await manager.GetLoginInfo();

@@ -29,22 +29,19 @@ namespace NorsaDex.Managers
 
         public void OnBiometricsCheckSucceeded()
         {
-            // Completion clears the source, so a second success or cancel callback is ignored
-            // rather than throwing from SetResult.
-            if (BiometricsCheckTaskCompletionSource != null)
-            {
-                BiometricsCheckTaskCompletionSource.SetResult(true);
-            }
+            // Completion clears the source before it completes the task, so a second success or
+            // cancel callback is ignored rather than throwing from SetResult, and a check that the
+            // caller starts again from its continuation keeps its own source.
+            var source = BiometricsCheckTaskCompletionSource;
             BiometricsCheckTaskCompletionSource = null;
+            source?.SetResult(true);
         }
 
         public void OnBiometricsCheckCancelled()
         {
-            if (BiometricsCheckTaskCompletionSource != null)
-            {
-                BiometricsCheckTaskCompletionSource.SetResult(false);
-            }
+            var source = BiometricsCheckTaskCompletionSource;
             BiometricsCheckTaskCompletionSource = null;
+            source?.SetResult(false);
         }
         
         public async Task<BiometricsLoginInfo> GetLoginInfo()

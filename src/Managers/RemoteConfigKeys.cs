@@ -110,9 +110,10 @@ namespace NorsaDex.Managers
         /// </summary>
         public System.Threading.Tasks.Task InitializeAsync()
         {
-            if (InitializationSource != null)
+            var pending = InitializationSource;
+            if (pending != null)
             {
-                return InitializationSource.Task;
+                return pending.Task;
             }
 
             var initializationSource = InitializationSource = new System.Threading.Tasks.TaskCompletionSource<object>();
@@ -129,17 +130,24 @@ namespace NorsaDex.Managers
 
         async System.Threading.Tasks.Task DoInitialization()
         {
-            await InitializeInternalAsync();
-            // Clearing the source after completion lets WaitIfInitializingAsync return at once
-            // afterwards.
-            InitializationSource?.SetResult(null);
-            InitializationSource = null;
+            try
+            {
+                await InitializeInternalAsync();
+            }
+            finally
+            {
+                // Completing and clearing the source, even when loading fails, lets waiters go on
+                // with the defaults, WaitIfInitializingAsync return at once afterwards, and a later
+                // call load again.
+                InitializationSource?.SetResult(null);
+                InitializationSource = null;
+            }
         }
 
         public System.Threading.Tasks.Task WaitIfInitializingAsync()
         {
             // Returns a completed task when no loading is under way.
-            return (InitializationSource != null) ? InitializationSource.Task : System.Threading.Tasks.Task.Delay(0);
+            return InitializationSource?.Task ?? System.Threading.Tasks.Task.Delay(0);
         }
 
         public string StringValue(RemoteConfigKey key)
@@ -174,7 +182,7 @@ namespace NorsaDex.Managers
             {
                 var value = StringValue(key);
 
-                return (value == null) ? (double?)null : Convert.ToDouble(value);
+                return (value == null) ? (double?)null : Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {
