@@ -22,7 +22,7 @@ namespace NorsaDex.Views
 
             webView = new HybridWebView
             {
-                Source = BraleZaUri.AbsoluteUri,
+                Source = BralezaUri.AbsoluteUri,
             };
 
             webView.Navigated += WebView_Navigated;
@@ -43,7 +43,7 @@ namespace NorsaDex.Views
             Content = webView;
         }
 
-        public Uri BraleZaUri => new Uri(ApplicationManager.Shared.SettingsManager.BralezaUrl);
+        public Uri BralezaUri => new Uri(ApplicationManager.Shared.SettingsManager.BralezaUrl);
 
         private void WebView_Navigated(object sender, WebNavigatedEventArgs e)
         {
