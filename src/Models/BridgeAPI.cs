@@ -158,11 +158,11 @@ namespace NorsaDex.Models
                 {
                     // This result is not null-checked, unlike in the Login and analytics cases, so
                     // the handler can receive null.
-                    var ProductPurchaseData = JsonConvert.DeserializeObject<DoProductPurchaseActionData>(
+                    var productPurchaseData = JsonConvert.DeserializeObject<DoProductPurchaseActionData>(
                         data, GetJsonSerializerSettings());
                     // Handlers that drive UI are marshalled to the main thread; the analytics
                     // cases below run on the calling thread.
-                    InvokeOnMain(() => { BridgeActionHandler.DoProductPurchase(ProductPurchaseData); });
+                    InvokeOnMain(() => { BridgeActionHandler.DoProductPurchase(productPurchaseData); });
                     break;
                 }
                 case ActionTypes.UserIdReceived:

@@ -177,7 +177,7 @@ namespace NorsaDex.Views
             // A null user id is ignored and the analytics user stays unchanged.
             if (data.UserId != null)
             {
-                AnalyticsManager.Instance.SetUserInfo(data.UserId.ToString());
+                AnalyticsManager.Instance.SetUserInfo(data.UserId);
             }
         }
 
