@@ -60,8 +60,7 @@ namespace NorsaDex.Managers
             // Each store product must match a backend entry by id; a store id missing from the
             // backend list throws KeyNotFoundException. Backend entries the store does not return
             // are dropped.
-            var products = storeProducts.Select(x => new Product(productDict[x.ProductId], x)).ToList();
-            return products;
+            return storeProducts.Select(x => new Product(productDict[x.ProductId], x)).ToList();
         }
 
         /// <summary>
@@ -80,11 +79,7 @@ namespace NorsaDex.Managers
                     return null;
                 }
 
-                var items =
-                    await billing.GetProductInfoAsync(
-                        ItemType.Subscription, productIds);
-
-                return items;
+                return await billing.GetProductInfoAsync(ItemType.Subscription, productIds);
             }
             catch (InAppBillingPurchaseException ibpex)
             {
@@ -227,8 +222,7 @@ namespace NorsaDex.Managers
             var billing = CrossInAppBilling.Current;
             try
             {
-                var result = await billing.AcknowledgePurchaseAsync(purchaseToken);
-                return result;
+                return await billing.AcknowledgePurchaseAsync(purchaseToken);
             }
             catch (InAppBillingPurchaseException ibpex)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Newtonsoft.Json;
 
 namespace NorsaDex.Managers
@@ -61,8 +60,7 @@ namespace NorsaDex.Managers
         {
             // Relies on each enum name being a declared member; two keys sharing one value would
             // both resolve to the first.
-            var obj = typeof(RemoteConfigKey).GetMember(key.ToString());
-            var memInfo = obj[0];
+            var memInfo = typeof(RemoteConfigKey).GetMember(key.ToString())[0];
 
             return (DefaultValueAttribute)Attribute.GetCustomAttribute(memInfo, typeof(DefaultValueAttribute));
         }
@@ -225,7 +223,7 @@ namespace NorsaDex.Managers
         protected Dictionary<object, object> DefaultsDictionary()
         {
             var dict = new Dictionary<object, object>();
-            foreach (RemoteConfigKey item in Enum.GetValues(typeof(RemoteConfigKey)).Cast<RemoteConfigKey>())
+            foreach (RemoteConfigKey item in Enum.GetValues(typeof(RemoteConfigKey)))
             {
                 dict.Add(item.ToString(), item.DefaultValue());
             }

@@ -35,8 +35,7 @@ namespace NorsaDex.Services
             // value.
             if (request.Properties.TryGetValue(TimeoutPropertyKey, out value) && value is TimeSpan)
             {
-                TimeSpan timeout = (TimeSpan)value;
-                return timeout;
+                return (TimeSpan)value;
             }
 
             return null;

@@ -38,7 +38,7 @@ namespace NorsaDex.Services
 
             // TimeoutHandler wraps the decompressing handler, so each request's timeout covers the
             // full send including decompression of the response.
-            TimeoutHandler h = new TimeoutHandler()
+            TimeoutHandler handler = new TimeoutHandler()
             {
                 InnerHandler = new HttpClientHandler()
                 {
@@ -49,7 +49,7 @@ namespace NorsaDex.Services
             // Client.Timeout is infinite so only TimeoutHandler enforces limits; otherwise
             // HttpClient's own 100 second default would cut off requests given a longer
             // per-request timeout.
-            Client = new HttpClient(h)
+            Client = new HttpClient(handler)
             {
                 MaxResponseContentBufferSize = 125600000,
                 Timeout = System.Threading.Timeout.InfiniteTimeSpan
@@ -396,8 +396,7 @@ namespace NorsaDex.Services
                 responseContent = await response.Content.ReadAsStringAsync();
                 if (ShowPayloads)
                     Console.WriteLine($"Payload: {responseContent}");
-                S outcome = processor(responseContent);
-                return outcome;
+                return processor(responseContent);
             }
             catch (Exception exception)
             {
@@ -421,8 +420,7 @@ namespace NorsaDex.Services
             try
             {
                 HttpResponseMessage response = await Client.SendAsync(request, cancellationToken);
-                Stream outcome = await response.Content.ReadAsStreamAsync();
-                return outcome;
+                return await response.Content.ReadAsStreamAsync();
             }
             catch (Exception)
             {
