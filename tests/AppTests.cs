@@ -3,7 +3,7 @@ using Xunit;
 namespace NorsaDex.Tests
 {
     /// <summary>
-    /// The app's jobs, started as Program starts them and driven through the console platform.
+    /// What the app does, started as Program starts it and driven through the console platform.
     /// </summary>
     public class AppTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace NorsaDex.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on: analytics, remote config and biometrics.
+    /// The rules the app rests on: analytics, remote config and biometrics.
     /// </summary>
     public class RulesTests
     {
